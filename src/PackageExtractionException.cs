@@ -1,0 +1,19 @@
+using System;
+using System.Globalization;
+
+namespace LormeRex
+{
+    /// <summary>
+    /// The installer at FilePath could not be started to extract its package.
+    /// </summary>
+    internal class PackageExtractionException : Exception
+    {
+        public PackageExtractionException(string filePath)
+            : base(string.Format(CultureInfo.CurrentCulture, "Unable to start the installer ({0})", filePath))
+        {
+            FilePath = filePath;
+        }
+
+        public string FilePath { get; }
+    }
+}

@@ -15,27 +15,26 @@ namespace LormeRex
             var picture = new PictureBox
             {
                 Image = Resources.InfoAboutscreen,
-                SizeMode = PictureBoxSizeMode.AutoSize,
-                Location = new Point(12, 12)
+                Location = new Point(12, 12),
+                Size = Resources.InfoAboutscreen.Size
             };
             var label = new Label
             {
-                AutoSize = true,
                 Text = string.Format("{0} {1}", Application.ProductName, Application.ProductVersion),
-                Location = new Point(12, picture.Bottom + 12)
+                Location = new Point(12, picture.Bottom + 12),
+                Size = new Size(picture.Width, 20)
             };
             var button = new Button
             {
                 DialogResult = DialogResult.OK,
                 Text = "OK",
-                Location = new Point(12, label.Bottom + 12)
+                Location = new Point(picture.Right - 75, label.Bottom + 12),
+                Size = new Size(75, 25)
             };
             Controls.AddRange(new Control[] { picture, label, button });
             AcceptButton = button;
             CancelButton = button;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(0, 0, 12, 12);
+            ClientSize = new Size(picture.Right + 12, button.Bottom + 12);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;

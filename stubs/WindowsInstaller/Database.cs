@@ -262,7 +262,7 @@ namespace Microsoft.Deployment.WindowsInstaller
         /// <summary>
         /// The field's text: "" for a null field, the number as text for an integer field.
         /// </summary>
-        public string GetString(int field)
+        internal string GetString(int field)
         {
             if (LibMsi.libmsi_record_is_null(Handle, (uint)field)) return string.Empty;
             return LibMsi.TakeString(LibMsi.libmsi_record_get_string(Handle, (uint)field)) ?? string.Empty;

@@ -58,21 +58,19 @@ namespace LormeRex
                 return;
             }
 
-            if (!file.Exists)
-            {
-                if (file.UserData) AddLine(file.FilePath, SeeNote(UserDataNote), MatchState.AllMatchAndUserModifiedFiles);
-                else AddLine(file.FilePath, Resources.Item_Missing, MatchState.MissingFile);
-                return;
-            }
-
-            var sizeFound = file.SizeFound;
-            var versionFound = file.VersionFound;
+            var exists = file.Exists;
+            var sizeFound = exists ? file.SizeFound : -1;
+            var versionFound = exists ? file.VersionFound : string.Empty;
             var versionExpected = file.VersionExpected ?? string.Empty;
-            if (sizeFound == file.SizeExpected && versionFound == versionExpected && file.HashValid) return;
+            if (exists && sizeFound == file.SizeExpected && versionFound == versionExpected && file.HashValid) return;
 
             if (file.UserData)
             {
                 AddLine(file.FilePath, SeeNote(UserDataNote), MatchState.AllMatchAndUserModifiedFiles);
+            }
+            else if (!exists)
+            {
+                AddLine(file.FilePath, Resources.Item_Missing, MatchState.MissingFile);
             }
             else if (IsInSystemFolder(file.FilePath) && IsNewer(versionFound, versionExpected))
             {

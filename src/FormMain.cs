@@ -86,7 +86,7 @@ namespace LormeRex
 
             foreach (var note in new[] { SoftwareProductReport.UserDataNote, SoftwareProductReport.SystemDirectoryNote })
             {
-                var seeNote = WebUtility.HtmlEncode(string.Format(Resources.Item_SeeNote, note));
+                var seeNote = WebUtility.HtmlEncode(SoftwareProductReport.SeeNote(note));
                 if (reports.Any(e => e.Html.ToString().Contains(seeNote)))
                 {
                     page.AppendFormat(Resources.Footnote, note,

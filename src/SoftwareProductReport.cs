@@ -88,7 +88,10 @@ namespace LormeRex
             }
         }
 
-        private static string SeeNote(int note)
+        /// <summary>
+        /// The text that refers a line to a note of the page.
+        /// </summary>
+        internal static string SeeNote(int note)
         {
             return string.Format(Resources.Item_SeeNote, note);
         }

@@ -22,12 +22,13 @@ namespace LormeRex
 
         public void Start(bool asynchronous)
         {
+            // Only one worker thread may run at a time per instance. Checked before the reset, so a
+            // stop still pending for that thread is kept.
+            if (asynchronous && IsRunning) throw new ThreadStateException();
             // Reset before either branch so a stop from an earlier run does not cancel this one.
             _stopEvent.Reset();
             if (asynchronous)
             {
-                // Only one worker thread may run at a time per instance.
-                if (IsRunning) throw new ThreadStateException();
                 _thread = new Thread(ThreadProc);
                 _thread.Start();
             }

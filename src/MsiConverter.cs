@@ -185,10 +185,10 @@ namespace LormeRex
                     {
                         ProcessFile(filepath);
                     }
-                    catch (UnrecognizedFileTypeException caught)
+                    catch (Exception caught) when (caught is UnrecognizedFileTypeException || caught is PackageExtractionException)
                     {
-                        // In AutoScan an unrecognized file is logged and the scan goes on. In
-                        // interactive mode it aborts the whole conversion.
+                        // In AutoScan an unrecognized file or a failed extraction is logged and the
+                        // scan goes on. In interactive mode it aborts the whole conversion.
                         if (AutoScan)
                         {
                             Log.Warning(caught, "Unable to process file");
@@ -219,9 +219,9 @@ namespace LormeRex
                 throw new UnrecognizedFileTypeException(filepath, fileextension);
             }
             
-            // The pattern is unanchored, so any extension containing ".msi" (such as ".msix")
-            // counts as an .msi.
-            if (Regex.IsMatch(fileextension, @"\.msi", RegexOptions.IgnoreCase))
+            // Anchored at the end, so an ".msix" that a "*.msi" search also returns on Windows is
+            // not read as an installer database.
+            if (Regex.IsMatch(fileextension, @"\.msi$", RegexOptions.IgnoreCase))
             {
                 SendStatus(filepath);
                 if (CheckMsiFileValid(filepath))
@@ -238,8 +238,9 @@ namespace LormeRex
                     // The extraction is cached per path, so ProcessFile later reuses this
                     // directory and does not run the installer again.
                     var destDir = ExtractPackage(filepath);
-                    var dirCabExtract = Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault();
-                    if (CheckMsiFileValid(dirCabExtract))
+                    // A failed extraction leaves no directory, or no .msi in it, and so no match.
+                    var dirCabExtract = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                    if (dirCabExtract != null && CheckMsiFileValid(dirCabExtract))
                     {
                         return filepath;
                     }
@@ -264,7 +265,7 @@ namespace LormeRex
                 throw new UnrecognizedFileTypeException(filepath, fileextension);
             }
 
-            if (Regex.IsMatch(fileextension, @"\.msi", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(fileextension, @"\.msi$", RegexOptions.IgnoreCase))
             {
                 SendStatus(filepath);
 
@@ -322,7 +323,11 @@ namespace LormeRex
                 }
 
                 var destDir = ExtractPackage(filepath);
-                var dirCabExtract = Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault();
+                var dirCabExtract = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                if (dirCabExtract == null)
+                {
+                    throw new PackageExtractionException(filepath);
+                }
 
                 // Passing destDir tells ConvertToXml the package is already extracted, so it does
                 // not extract again.
@@ -735,9 +740,7 @@ namespace LormeRex
                     if (File.Exists(sourcePath))
                     {
                         XmlNode file = files.AppendChild(doc.CreateElement("File"));
-                        // InnerText already escapes markup, so "&" is stored as "&amp;amp;" in the
-                        // saved file.
-                        file.AppendChild(doc.CreateElement("FileName")).InnerText = rec.GetString("FileName").Replace("&", "&amp;");
+                        file.AppendChild(doc.CreateElement("FileName")).InnerText = rec.GetString("FileName");
 
                         var msiVersionInfo = FileVersionInfo.GetVersionInfo(sourcePath);
                         if (!String.IsNullOrEmpty(msiVersionInfo.FileVersion))
@@ -808,11 +811,13 @@ namespace LormeRex
 
             using (var view = database.OpenView(sql))
             {
-                // Rows may come before their parents, so the table is rescanned until a pass finds
-                // an unresolved parent.
+                // Rows may come before their parents, so the table is rescanned while the last pass
+                // left a parent unresolved and added at least one row.
                 var again = true;
-                while (again)
+                var resolved = 0;
+                while (again && resolved != directorymap.Count)
                 {
+                    resolved = directorymap.Count;
                     again = false;
                     view.Execute();
                     var rec = view.Fetch();
@@ -827,7 +832,7 @@ namespace LormeRex
                             if (!directorymap.TryGetValue(directoryParent, out parentLocation))
                             {
                                 // A parent that never resolves, or a root other than TARGETDIR,
-                                // keeps this loop running indefinitely.
+                                // leaves the row out of the map.
                                 again = true;
                             }
                             else
@@ -889,7 +894,7 @@ namespace LormeRex
                         directory.Delete(true);
                         break;
                     }
-                    catch (UnauthorizedAccessException)
+                    catch (Exception caught) when (caught is UnauthorizedAccessException || caught is IOException)
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retrying...");

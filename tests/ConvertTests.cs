@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -33,6 +34,30 @@ namespace LormeRex.Tests
                 Assert.Contains("<FileSize>6</FileSize>", xml);
                 Assert.Contains("<FileHash>-915761999:886215204:-1271569796:-2079235630</FileHash>", xml);
                 Assert.Empty(TempFolders().Except(tempBefore));
+            }
+        }
+
+        [Fact]
+        public void AutoScanGoesOnPastAFailedSetupAndASecondDirectoryRoot()
+        {
+            using (var environment = new TestEnvironment())
+            {
+                var contoso = environment.BuildPackage("root/a", "Contoso App", ContosoCode, "Contoso Ltd");
+                environment.Run("msibuild", $"\"{contoso}\" -q \"INSERT INTO Directory (Directory, Directory_Parent, DefaultDir) VALUES ('OTHERROOT', '', 'Other')\"");
+                File.WriteAllText(Path.Combine(environment.Root, "setup.cs"), "class Setup { static int Main() { return 1; } }");
+                Directory.CreateDirectory(Path.Combine(environment.Root, "root", "b"));
+                environment.Run("mcs", "\"-out:root/b/InstallShield Setup.exe\" setup.cs");
+                var converter = new MsiConverter { AutoScan = true, RootDirectory = Path.Combine(environment.Root, "root") };
+                string status = null;
+                converter.UpdateStatus += (s, e) => status = e.Message;
+
+                converter.Start(true);
+                var ended = SpinWait.SpinUntil(() => !converter.IsRunning, 60000);
+                converter.Stop(true);
+
+                Assert.True(ended);
+                Assert.Equal(Properties.Resources.Convert_Completed, status);
+                Assert.True(File.Exists(Path.Combine(Configuration.XmlFileFolder, TestEnvironment.XmlName(contoso))));
             }
         }
 

@@ -72,7 +72,7 @@ namespace LormeRex.Tests
             Directory.Delete(Root, true);
         }
 
-        private void Run(string program, string arguments)
+        public void Run(string program, string arguments)
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = Root };
             using (var process = Process.Start(start))

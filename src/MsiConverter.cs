@@ -239,8 +239,8 @@ namespace LormeRex
                     // directory and does not run the installer again.
                     var destDir = ExtractPackage(filepath);
                     // A failed extraction leaves no directory, or no .msi in it, and so no match.
-                    var dirCabExtract = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
-                    if (dirCabExtract != null && CheckMsiFileValid(dirCabExtract))
+                    var extractedMsi = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                    if (extractedMsi != null && CheckMsiFileValid(extractedMsi))
                     {
                         return filepath;
                     }
@@ -323,15 +323,15 @@ namespace LormeRex
                 }
 
                 var destDir = ExtractPackage(filepath);
-                var dirCabExtract = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
-                if (dirCabExtract == null)
+                var extractedMsi = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                if (extractedMsi == null)
                 {
                     throw new PackageExtractionException(filepath);
                 }
 
                 // Passing destDir tells ConvertToXml the package is already extracted, so it does
                 // not extract again.
-                ConvertToXml(dirCabExtract, destDir);
+                ConvertToXml(extractedMsi, destDir);
             }
             else
             {

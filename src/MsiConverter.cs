@@ -69,7 +69,7 @@ namespace LormeRex
         public PackageIdentification TargetPkg { private get; set; }
 
         /// <summary>
-        /// Gets or sets whether to skip automatic removal of the temp directory on mutli-use conversion.
+        /// Gets or sets whether to skip automatic removal of the temp directory on multi-use conversion.
         /// </summary>
         public bool SkipCleanTemp { private get; set; }
 
@@ -457,7 +457,7 @@ namespace LormeRex
             }
             if (!File.Exists(filepath))
             {
-                throw new System.IO.FileNotFoundException();
+                throw new FileNotFoundException();
             }
 
             using (var database = new Database(filepath))
@@ -508,14 +508,13 @@ namespace LormeRex
         {
             try
             {
-                var src = filepath;
                 //If the target output folder has been configured let's use that
                 var filename = Path.GetFileName(filepath);
                 if (filename != null)
                 {
                     var target = Path.Combine(OutputFolder ?? Configuration.XmlFileFolder, filename);
 
-                    File.Copy(src, target, true);
+                    File.Copy(filepath, target, true);
                 }
             }
             catch (IOException)
@@ -752,7 +751,7 @@ namespace LormeRex
                             file.AppendChild(doc.CreateElement("FileVersion"));
                         }
 
-                        file.AppendChild(doc.CreateElement("FileSize")).InnerText = new System.IO.FileInfo(System.IO.Path.Combine(_directoryMap[location], filename)).Length.ToString(CultureInfo.InvariantCulture);
+                        file.AppendChild(doc.CreateElement("FileSize")).InnerText = new FileInfo(sourcePath).Length.ToString(CultureInfo.InvariantCulture);
 
                         // Unversioned files get the four integers of the MsiFileHash row when the
                         // table has one. Otherwise FileHash is written empty.

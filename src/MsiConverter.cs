@@ -238,8 +238,7 @@ namespace LormeRex
                     // The extraction is cached per path, so ProcessFile later reuses this
                     // directory and does not run the installer again.
                     var destDir = ExtractPackage(filepath);
-                    // A failed extraction leaves no directory, or no .msi in it, and so no match.
-                    var extractedMsi = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                    var extractedMsi = FindExtractedMsi(destDir);
                     if (extractedMsi != null && CheckMsiFileValid(extractedMsi))
                     {
                         return filepath;
@@ -323,7 +322,7 @@ namespace LormeRex
                 }
 
                 var destDir = ExtractPackage(filepath);
-                var extractedMsi = Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
+                var extractedMsi = FindExtractedMsi(destDir);
                 if (extractedMsi == null)
                 {
                     throw new PackageExtractionException(filepath);
@@ -444,6 +443,15 @@ namespace LormeRex
             // Throws if a stop was requested during extraction, after the process has ended.
             IsStopRequested(Resources.Convert_Canceled);
             return destDir;
+        }
+
+        /// <summary>
+        /// The first .msi in an extraction directory, or null when a failed extraction left no
+        /// directory or no .msi in it.
+        /// </summary>
+        private static string FindExtractedMsi(string destDir)
+        {
+            return Directory.Exists(destDir) ? Directory.EnumerateFiles(destDir, "*.msi").FirstOrDefault() : null;
         }
 
         /// <summary>
